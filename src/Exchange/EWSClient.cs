@@ -9,7 +9,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
-using Utilities = BelveNex.Utilities.v10;
+using BelveNex.Utilities.v10;
 
 namespace BelveNex.Notifications.Exchange
 {
@@ -147,7 +147,7 @@ namespace BelveNex.Notifications.Exchange
 
             if (msgConstruct.IsBodyFile)
             {
-                string sBody = Utilities.Utilities.GetFileContents(msgConstruct.Body);
+                string sBody = Utilities.GetFileContents(msgConstruct.Body);
                 msgConstruct.Body = sBody;
             }
 
@@ -172,8 +172,8 @@ namespace BelveNex.Notifications.Exchange
                 }
             }        
 
-            msg.Importance = Utilities.StringUtilities.StringToEnum<Importance>(msgConstruct.Importance, Importance.Normal);
-            msg.Sensitivity = Utilities.StringUtilities.StringToEnum<Sensitivity>(msgConstruct.Sensitivity, Sensitivity.Normal);
+            msg.Importance = StringUtilities.StringToEnum<Importance>(msgConstruct.Importance, Importance.Normal);
+            msg.Sensitivity = StringUtilities.StringToEnum<Sensitivity>(msgConstruct.Sensitivity, Sensitivity.Normal);
 
 
             msg.IsDeliveryReceiptRequested = msgConstruct.IsDeliveryReceiptRequested;

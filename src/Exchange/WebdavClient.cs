@@ -7,7 +7,7 @@ using Independentsoft.Webdav.Exchange.ContentClass;
 using System.IO;
 using System.Runtime.InteropServices;
 using IMail = BelveNex.Notifications.Core.IEmail;
-using Utilities = BelveNex.Utilities.v10;
+using BelveNex.Utilities.v10;
 using BelveNex.Constructs.v10;
 
 
@@ -83,7 +83,7 @@ namespace BelveNex.Notifications.Exchange
 
             if (msgConstruct.IsBodyFile)
             {
-                string sBody = Utilities.Utilities.GetFileContents(msgConstruct.Body);
+                string sBody = Utilities.GetFileContents(msgConstruct.Body);
                 msgConstruct.Body = sBody;
             }
 
@@ -112,8 +112,8 @@ namespace BelveNex.Notifications.Exchange
             if (msgConstruct.IsReadReceiptRequested)
                 msg.ReadReceipt = true;
 
-            msg.Importance = Utilities.StringUtilities.StringToEnum<Importance>(msgConstruct.Importance, Importance.Normal);
-            msg.Sensitivity = Utilities.StringUtilities.StringToEnum<Sensitivity>(msgConstruct.Sensitivity, Sensitivity.Normal);
+            msg.Importance = StringUtilities.StringToEnum<Importance>(msgConstruct.Importance, Importance.Normal);
+            msg.Sensitivity = StringUtilities.StringToEnum<Sensitivity>(msgConstruct.Sensitivity, Sensitivity.Normal);
 
             if (!string.IsNullOrEmpty(msgConstruct.CustomHeaders))
             {
