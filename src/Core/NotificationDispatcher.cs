@@ -82,7 +82,7 @@ namespace BelveNex.Notifications.Core
         /// </summary>
         public void Dispose()
         {
-            if (Construct.NotificationType == NotificationType.Email)
+            if (Construct != null && Construct.NotificationType == NotificationType.Email)
             {
                 if (Email != null)
                 {

@@ -114,50 +114,50 @@ namespace BelveNex.Notifications.Exchange
 
             if (!string.IsNullOrEmpty(msgConstruct.To))
             {
-                foreach (string to in msgConstruct.To.Split(';'))
+                foreach (string to in msgConstruct.To.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
                 {
-                    msg.ToRecipients.Add(to);
+                    msg.ToRecipients.Add(to.Trim());
                 }
             }
 
             if (!string.IsNullOrEmpty(msgConstruct.Cc))
             {
-                foreach (string cc in msgConstruct.Cc.Split(';'))
+                foreach (string cc in msgConstruct.Cc.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
                 {
-                    msg.CcRecipients.Add(cc);
+                    msg.CcRecipients.Add(cc.Trim());
                 }
             }
 
             if (!string.IsNullOrEmpty(msgConstruct.Bcc))
             {
-                foreach (string bcc in msgConstruct.Bcc.Split(';'))
+                foreach (string bcc in msgConstruct.Bcc.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
                 {
-                    msg.BccRecipients.Add(bcc);
+                    msg.BccRecipients.Add(bcc.Trim());
                 }
             }
          
 
             if (!string.IsNullOrEmpty(msgConstruct.ReplyTo))
             {
-                foreach (string reply in msgConstruct.ReplyTo.Split(';'))
+                foreach (string reply in msgConstruct.ReplyTo.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
                 {
-                    msg.ReplyTo.Add(reply);
+                    msg.ReplyTo.Add(reply.Trim());
                 }
             }
 
+            string sBody = msgConstruct.Body;
             if (msgConstruct.IsBodyFile)
             {
-                string sBody = Utilities.GetFileContents(msgConstruct.Body);
-                msgConstruct.Body = sBody;
+                sBody = Utilities.GetFileContents(msgConstruct.Body);
             }
 
             if (msgConstruct.IsHtml)
             {
-                msg.Body = new MessageBody(BodyType.HTML, msgConstruct.Body);
+                msg.Body = new MessageBody(BodyType.HTML, sBody);
             }
             else
             {
-                msg.Body = new MessageBody(BodyType.Text, msgConstruct.Body);
+                msg.Body = new MessageBody(BodyType.Text, sBody);
             }
 
             if (!string.IsNullOrEmpty(msgConstruct.Attachments))
@@ -165,7 +165,7 @@ namespace BelveNex.Notifications.Exchange
                 foreach (string msgAttach in msgConstruct.Attachments.Split(';'))
                 {
                     foreach (string sFile in Directory.GetFiles(Path.GetDirectoryName(
-                                            msgAttach), Path.GetFileName(msgAttach)))
+                                            Path.Combine(Environment.CurrentDirectory, msgAttach)), Path.GetFileName(msgAttach)))
                     {
                         msg.Attachments.AddFileAttachment(sFile);
                     }
@@ -218,7 +218,8 @@ namespace BelveNex.Notifications.Exchange
                                                X509Chain chain,
                                                SslPolicyErrors sslPolicyErrors)
         {
-            if (Server.IgnoreServerCertificate)
+            // The certificate is ignored for this server alone; other connections of the process keep the default check.
+            if (Server.IgnoreServerCertificate && sender is HttpWebRequest request && request.RequestUri.Host == new Uri(Server.Url).Host)
                 return true;
             // If the certificate is a valid, signed certificate, return true.
             if (sslPolicyErrors == SslPolicyErrors.None)
@@ -233,26 +234,17 @@ namespace BelveNex.Notifications.Exchange
                 {
                     foreach (X509ChainStatus status in chain.ChainStatus)
                     {
-                        // Self-signed certificates with an untrusted root are valid. 
-                        if (certificate.Subject == certificate.Issuer)
-                        {
-                            if (status.Status == X509ChainStatusFlags.UntrustedRoot)
-                                continue;
-                        }
-
                         if (status.Status != X509ChainStatusFlags.NoError)
                         {
-                            // If there are any other errors in the certificate chain, the certificate is invalid,
-                            // so the method returns false.
+                            // If there are any errors in the certificate chain, self-signed certificates with an
+                            // untrusted root included, the certificate is invalid, so the method returns false.
                             return false;
                         }
                     }
                 }
 
-                // When processing reaches this line, the only errors in the certificate chain are 
-                // untrusted root errors for self-signed certificates. These certificates are valid
-                // for default Exchange server installations, so return true.
-                return true;
+                // A chain error without a chain to look at leaves the certificate untrusted as well.
+                return false;
             }
             else
             {

@@ -124,7 +124,7 @@ namespace BelveNex.Notifications.Exchange
 
             if (!string.IsNullOrEmpty(msgConstruct.To))
             {
-                foreach (string s in msgConstruct.To.Split(';'))
+                foreach (string s in msgConstruct.To.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
                 {
                     msg.ToRecipients.Add(s.Trim());
                 }
@@ -132,7 +132,7 @@ namespace BelveNex.Notifications.Exchange
 
             if (!string.IsNullOrEmpty(msgConstruct.Cc))
             {
-                foreach (string s in msgConstruct.Cc.Split(';'))
+                foreach (string s in msgConstruct.Cc.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
                 {
                     msg.CcRecipients.Add(s.Trim());
                 }
@@ -140,7 +140,7 @@ namespace BelveNex.Notifications.Exchange
 
             if (!string.IsNullOrEmpty(msgConstruct.Bcc))
             {
-                foreach (string s in msgConstruct.Bcc.Split(';'))
+                foreach (string s in msgConstruct.Bcc.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
                 {
                     msg.BccRecipients.Add(s.Trim());
                 }
@@ -148,24 +148,24 @@ namespace BelveNex.Notifications.Exchange
 
             if (!string.IsNullOrEmpty(msgConstruct.ReplyTo))
             {
-                foreach (string s in msgConstruct.ReplyTo.Split(';'))
+                foreach (string s in msgConstruct.ReplyTo.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
                 {
                     msg.ReplyTo.Add(s.Trim());
                 }
             }
+            var body = msgConstruct.Body;
             if (msgConstruct.IsBodyFile)
             {
-                var body = Utilities.GetFileContents(msgConstruct.Body);
-                msgConstruct.Body = body;
+                body = Utilities.GetFileContents(msgConstruct.Body);
             }
 
             if (msgConstruct.IsHtml)
             {
-                msg.Body = new MessageBody(BodyType.HTML, msgConstruct.Body);
+                msg.Body = new MessageBody(BodyType.HTML, body);
             }
             else
             {
-                msg.Body = new MessageBody(BodyType.Text, msgConstruct.Body);
+                msg.Body = new MessageBody(BodyType.Text, body);
             }
 
             if (!string.IsNullOrEmpty(msgConstruct.Attachments))
@@ -174,7 +174,7 @@ namespace BelveNex.Notifications.Exchange
 
                 foreach (string f in attachments)
                 {
-                    string[] filePath = Directory.GetFiles(Path.GetDirectoryName(f), Path.GetFileName(f));
+                    string[] filePath = Directory.GetFiles(Path.GetDirectoryName(Path.Combine(Environment.CurrentDirectory, f)), Path.GetFileName(f));
                     foreach (string attachFile in filePath)
                     {
                         msg.Attachments.AddFileAttachment(attachFile);
@@ -222,7 +222,8 @@ namespace BelveNex.Notifications.Exchange
               X509Chain chain,
               System.Net.Security.SslPolicyErrors sslPolicyErrors)
         {
-            if (Server.IgnoreServerCertificate)
+            // The certificate is ignored for this server alone; other connections of the process keep the default check.
+            if (Server.IgnoreServerCertificate && sender is HttpWebRequest request && request.RequestUri.Host == new Uri(Server.Url).Host)
                 return true;
 
             // If the certificate is a valid, signed certificate, return true.
@@ -238,27 +239,16 @@ namespace BelveNex.Notifications.Exchange
                 {
                     foreach (X509ChainStatus status in chain.ChainStatus)
                     {
-                        if ((certificate.Subject == certificate.Issuer) &&
-                           (status.Status == X509ChainStatusFlags.UntrustedRoot))
+                        if (status.Status != X509ChainStatusFlags.NoError)
                         {
-                            // Self-signed certificates with an untrusted root are valid. 
-                            continue;
-                        }
-                        else
-                        {
-                            if (status.Status != X509ChainStatusFlags.NoError)
-                            {
-                                // If there are any other errors in the certificate chain, the certificate is invalid,
-                                // so the method returns false.
-                                return false;
-                            }
+                            // If there are any errors in the certificate chain, self-signed certificates with an
+                            // untrusted root included, the certificate is invalid, so the method returns false.
+                            return false;
                         }
                     }
                 }
-                // When processing reaches this line, the only errors in the certificate chain are 
-                // untrusted root errors for self-signed certificates. These certificates are valid
-                // for default Exchange server installations, so return true.
-                return true;
+                // A chain error without a chain to look at leaves the certificate untrusted as well.
+                return false;
             }
             else
             {

@@ -81,16 +81,16 @@ namespace BelveNex.Notifications.Exchange
             msg.Bcc = msgConstruct.Bcc;
             msg.XMailer = msgConstruct.XMailer;
 
+            string sBody = msgConstruct.Body;
             if (msgConstruct.IsBodyFile)
             {
-                string sBody = Utilities.GetFileContents(msgConstruct.Body);
-                msgConstruct.Body = sBody;
+                sBody = Utilities.GetFileContents(msgConstruct.Body);
             }
 
             if (msgConstruct.IsHtml)
-                msg.HtmlBody = msgConstruct.Body;
+                msg.HtmlBody = sBody;
             else
-                msg.Body = msgConstruct.Body;
+                msg.Body = sBody;
 
             if (!string.IsNullOrEmpty(msgConstruct.Attachments))
             {
@@ -98,7 +98,7 @@ namespace BelveNex.Notifications.Exchange
                 foreach (string msgAttach in msgConstruct.Attachments.Split(';'))
                 {
                     foreach (string sFile in Directory.GetFiles(Path.GetDirectoryName(
-                                         msgAttach), Path.GetFileName(msgAttach)))
+                                         Path.Combine(Environment.CurrentDirectory, msgAttach)), Path.GetFileName(msgAttach)))
                     {
                         sAttachments.Add(sFile);
                     }

@@ -153,23 +153,23 @@ namespace BelveNex.Notifications.Smtp
 			message.Subject = msgConstruct.Subject;
 			message.Headers.Add("X-Mailer", msgConstruct.XMailer);
 
+			var content = msgConstruct.Body;
 			if (msgConstruct.IsBodyFile)
 			{
-				var content = Utilities.GetFileContents(msgConstruct.Body);
-				msgConstruct.Body = content;
+				content = Utilities.GetFileContents(msgConstruct.Body);
 			}
 
 			if (msgConstruct.IsHtml)
-				message.BodyHtml = msgConstruct.Body;
+				message.BodyHtml = content;
 			else
-				message.BodyText = msgConstruct.Body;
+				message.BodyText = content;
 
 			if (!string.IsNullOrEmpty(msgConstruct.Attachments))
 			{
 				var fileNames = msgConstruct.Attachments.Split(';');
 				foreach (var fileName in fileNames)
 				{
-					var files = System.IO.Directory.GetFiles(System.IO.Path.GetDirectoryName(fileName),
+					var files = System.IO.Directory.GetFiles(System.IO.Path.GetDirectoryName(System.IO.Path.Combine(Environment.CurrentDirectory, fileName)),
 																 System.IO.Path.GetFileName(fileName));
 
 					foreach (var path in files)

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Text;
 using BelveNex.Constructs.v10;
 using BelveNex.Notifications.Exchange;
@@ -16,6 +17,8 @@ namespace BelveNex.Notifications.Tests
 			string attachment = Path.Combine(Servers.NewFolder(), "report.txt");
 			File.WriteAllText(attachment, "report");
 			string subject = "ews " + Guid.NewGuid();
+			string bare = subject + ".txt";
+			File.WriteAllText(bare, "bare");
 
 			Servers.Dispatch(new EmailServerConstruct
 				{
@@ -24,9 +27,11 @@ namespace BelveNex.Notifications.Tests
 				},
 				new MessageConstruct
 				{
-					Subject = subject, To = "one@localhost;two@localhost", Bcc = "", Body = "<b>done</b>", IsHtml = true, Attachments = attachment,
+					Subject = subject, To = "one@localhost;two@localhost", Bcc = "", Body = "<b>done</b>", IsHtml = true, Attachments = attachment + ";" + bare,
 					CustomHeaders = "X-One;1;X-Two;2"
 				});
+
+			File.Delete(bare);
 
 			string request = Servers.Recorded(subject).Single();
 			Assert.StartsWith("POST http://localhost:8080/EWS/Exchange.asmx", request);
@@ -37,6 +42,7 @@ namespace BelveNex.Notifications.Tests
 			Assert.Contains("<t:EmailAddress>one@localhost</t:EmailAddress></t:Mailbox><t:Mailbox><t:EmailAddress>two@localhost</t:EmailAddress>", request);
 			Assert.Contains("<t:Body BodyType=\"HTML\">&lt;b&gt;done&lt;/b&gt;</t:Body>", request);
 			Assert.Contains("<t:Name>report.txt</t:Name><t:Content>" + Convert.ToBase64String(Encoding.UTF8.GetBytes("report")) + "</t:Content>", request);
+			Assert.Contains("<t:Name>" + bare + "</t:Name>", request);
 			Assert.Contains("PropertyName=\"X-One\" PropertyType=\"String\" /><t:Value>1</t:Value>", request);
 			Assert.Contains("PropertyName=\"X-Two\" PropertyType=\"String\" /><t:Value>2</t:Value>", request);
 			Assert.DoesNotContain("BccRecipients", request);
@@ -61,6 +67,21 @@ namespace BelveNex.Notifications.Tests
 			string subject = "autodiscovered " + Guid.NewGuid();
 			client.Send(new MessageConstruct { Subject = subject, To = "one@localhost", Body = "found" });
 			Assert.StartsWith("POST https://localhost/EWS/Exchange.asmx", Servers.Recorded(subject).Single());
+
+			// The certificate is ignored for this server alone, not for another host of the process
+			var other = Assert.Throws<WebException>(() => WebRequest.Create("https://127.0.0.1/").GetResponse());
+			Assert.Equal(WebExceptionStatus.TrustFailure, other.Status);
+		}
+
+		[Fact]
+		public void SelfSignedCertificateIsRefused()
+		{
+			var client = new EWSClient(new EmailServerConstruct { Url = "https://127.0.0.1/EWS/Exchange.asmx", UserName = "notifier", Password = "secret" });
+			client.Connect();
+			string subject = "self-signed " + Guid.NewGuid();
+			var refused = Assert.Throws<WebException>(() => client.Send(new MessageConstruct { Subject = subject, To = "one@localhost", Body = "refused" }));
+			Assert.Equal(WebExceptionStatus.TrustFailure, refused.Status);
+			Assert.Empty(Servers.Recorded(subject));
 		}
 	}
 }
