@@ -232,29 +232,8 @@ namespace BelveNex.Notifications.Exchange
                 return true;
             }
 
-            // If there are errors in the certificate chain, look at each error to determine the cause.
-            if ((sslPolicyErrors & System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors) != 0)
-            {
-                if (chain != null && chain.ChainStatus != null)
-                {
-                    foreach (X509ChainStatus status in chain.ChainStatus)
-                    {
-                        if (status.Status != X509ChainStatusFlags.NoError)
-                        {
-                            // If there are any errors in the certificate chain, self-signed certificates with an
-                            // untrusted root included, the certificate is invalid, so the method returns false.
-                            return false;
-                        }
-                    }
-                }
-                // A chain error without a chain to look at leaves the certificate untrusted as well.
-                return false;
-            }
-            else
-            {
-                // In all other cases, return false.
-                return false;
-            }
+            // In all other cases, errors in the certificate chain included, return false.
+            return false;
         }
     }
 }
