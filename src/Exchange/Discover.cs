@@ -51,25 +51,25 @@ namespace BelveNex.Notifications.Exchange
                         serverConstruct.Url = service.Url.ToString();
 
                         // Binds to the root folder so that the server's version is sent back
-                        Folder inbox = Microsoft.Exchange.WebServices.Data.Folder.Bind(service, WellKnownFolderName.Root);
+                        Folder.Bind(service, WellKnownFolderName.Root);
                         if (service.ServerInfo != null)
                         {
                             if (service.ServerInfo.MajorVersion == 15)
                             {
-                                serverConstruct.Version = 4;
+                                serverConstruct.Version = (int)ExchangeVersion.Exchange2013;
                             }
                             else if (service.ServerInfo.MajorVersion == 14)
                             {
                                 if (service.ServerInfo.MinorVersion == 1)
-                                    serverConstruct.Version = 2;
+                                    serverConstruct.Version = (int)ExchangeVersion.Exchange2010_SP1;
                                 else if (service.ServerInfo.MinorVersion == 0)
-                                    serverConstruct.Version = 1;
+                                    serverConstruct.Version = (int)ExchangeVersion.Exchange2010;
                                 else
-                                    serverConstruct.Version = 3;
+                                    serverConstruct.Version = (int)ExchangeVersion.Exchange2010_SP2;
                             }
                             else
                             {
-                                serverConstruct.Version = 0;
+                                serverConstruct.Version = (int)ExchangeVersion.Exchange2007_SP1;
                             }
                         }
 
