@@ -17,8 +17,7 @@ namespace BelveNex.Notifications
         public CertificateChain Request(TlsSocket socket, DistinguishedName[] issuers)
         {            
             Certificate certificate = Certificate.LoadPfx(CertificatePath, CertificatePassword);
-            CertificateChain rscchain = CertificateChain.BuildFrom(certificate);
-            return rscchain;
+            return CertificateChain.BuildFrom(certificate);
         }
 
     }
