@@ -6,7 +6,7 @@ using Independentsoft.Webdav.Exchange;
 using Independentsoft.Webdav.Exchange.ContentClass;
 using System.IO;
 using System.Runtime.InteropServices;
-using IMail = BelveNex.Notifications.Core.IEmail;
+using BelveNex.Notifications.Core;
 using BelveNex.Utilities.v10;
 using BelveNex.Constructs.v10;
 
@@ -16,7 +16,7 @@ namespace BelveNex.Notifications.Exchange
     [ComVisibleAttribute(true)]
     [ClassInterface(ClassInterfaceType.AutoDual)]
     [Guid("F2438D2F-4852-42F3-805D-B9674DE078EE")]
-    public class WebdavClient : IMail
+    public class WebdavClient : IEmail
     {
         #region Privates
         private Resource WebDavServer { get; set; }
