@@ -7,7 +7,7 @@ namespace BelveNex.Notifications.Exchange
     internal class CustomMsalHttpClientFactory : IMsalHttpClientFactory
     {
 
-        private readonly HttpClient s_httpClient;
+        private readonly HttpClient httpClient;
 
         public CustomMsalHttpClientFactory(string proxyServer, int proxyPort, string proxyUsername, string proxyPassword)
         {
@@ -25,17 +25,17 @@ namespace BelveNex.Notifications.Exchange
                     UseProxy = true
                 };
 
-                s_httpClient = new HttpClient(handler);
+                httpClient = new HttpClient(handler);
             }
             else
             {
-                s_httpClient = new HttpClient();
+                httpClient = new HttpClient();
             }
         }
 
         public HttpClient GetHttpClient()
         {
-            return s_httpClient;
+            return httpClient;
         }
     }
 }
