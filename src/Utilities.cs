@@ -17,9 +17,7 @@ namespace BelveNex.Notifications
 				fileContent = streamReader.ReadToEnd();
 			}
 
-			fileContent = RemoveCharacters(fileContent);
-
-			return fileContent;
+			return RemoveCharacters(fileContent);
 		}
 
 		private static string RemoveCharacters(string fileContent)
@@ -46,9 +44,7 @@ namespace BelveNex.Notifications
 				}
 			}
 
-			fileContent = builder.ToString();
-
-			return fileContent;
+			return builder.ToString();
 		}
 
 		public static IEnumerable<string> GetSmtpAuthentication()
