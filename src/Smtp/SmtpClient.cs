@@ -204,11 +204,11 @@ namespace BelveNex.Notifications.Smtp
 			if (!string.IsNullOrEmpty(msgConstruct.CustomHeaders))
 			{
 				var headers = msgConstruct.CustomHeaders.Split(';');
-				for (int index = 0; index < headers.Length; index = index + 1)
+				for (int index = 0; index < headers.Length; index++)
 				{
 					var key = headers[index];
 					var value = string.Empty;
-					index = index + 1;
+					index++;
 					if (index != headers.Length) value = headers[index];
 					message.Headers.Add(key, value);
 				}
